@@ -62,29 +62,34 @@ namespace TimeAndAttendance.Classes
         }
 
         /// <summary>
-        /// Removes the saved Server Key for this venue from the current user's registry hive.
+        /// Removes the saved Server Key for this venue from both registry hives that Save writes to.
         /// </summary>
         public static void Clear(int pVenueID)
         {
             if (pVenueID <= 0)
                 return;
 
-            try
+            // Save writes to the local machine hive first, so clearing only the current user hive
+            // would leave a rejected key to be loaded again at the next start.
+            foreach (RegistryHive lHiveName in new[] { RegistryHive.LocalMachine, RegistryHive.CurrentUser })
             {
-                // Only the current user hive in the default view is opened here.
-                using (RegistryKey lHive = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Default))
-                using (RegistryKey lKey = lHive.OpenSubKey(buildSubKeyPath(pVenueID), true))
+                try
                 {
-                    if (lKey == null)
-                        return;
+                    // Each hive is opened in the default view, the one saveTo writes to.
+                    using (RegistryKey lHive = RegistryKey.OpenBaseKey(lHiveName, RegistryView.Default))
+                    using (RegistryKey lKey = lHive.OpenSubKey(buildSubKeyPath(pVenueID), true))
+                    {
+                        if (lKey == null)
+                            continue;
 
-                    // Passing false means a value that is already gone does not throw.
-                    lKey.DeleteValue(VALUE_NAME, false);
+                        // Passing false means a value that is already gone does not throw.
+                        lKey.DeleteValue(VALUE_NAME, false);
+                    }
                 }
-            }
-            catch (Exception lException)
-            {
-                Classes.Logger.WriteLog("Stale Server key could not be removed from the registry", lException);
+                catch (Exception lException)
+                {
+                    Classes.Logger.WriteLog("Stale Server key could not be removed from the registry", lException);
+                }
             }
         }
 
