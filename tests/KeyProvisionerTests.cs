@@ -26,10 +26,10 @@ namespace TimeAndAttendance.Tests
             ServerKeyStore.Clear(VENUE_ID);
         }
 
-        private List<string> provision(string pUrl, bool pExpected, params string[] pAnswers)
+        private List<string> provision(int pVenueID, string pUrl, bool pExpected, params string[] pAnswers)
         {
             bool lResult = !pExpected;
-            List<string> lShown = StandInApi.answerPrompts(() => lResult = KeyProvisioner.TryProvision(VENUE_ID, pUrl), pAnswers);
+            List<string> lShown = StandInApi.answerPrompts(() => lResult = KeyProvisioner.TryProvision(pVenueID, pUrl), pAnswers);
             Assert.Equal(pExpected, lResult);
             return lShown;
         }
@@ -38,17 +38,17 @@ namespace TimeAndAttendance.Tests
         public void AStoredKeyIsUsedUntilTheApiRefusesIt()
         {
             ServerKeyStore.Save(VENUE_ID, mApi.Key);
-            Assert.Empty(provision(mApi.Url, true));
+            Assert.Empty(provision(VENUE_ID, mApi.Url, true));
 
             // With nothing listening the key cannot be checked, and it is kept.
             ServerKey.ClearKey();
             ServerKeyStore.Save(VENUE_ID, "unchecked key");
-            Assert.Empty(provision("http://localhost:" + StandInApi.freePort(), true));
+            Assert.Empty(provision(VENUE_ID, "http://localhost:" + StandInApi.freePort(), true));
             Assert.Equal("unchecked key", ServerKeyStore.Load(VENUE_ID));
 
             // A refused key is discarded and the sign in prompt shown, where Cancel gives false.
             ServerKey.ClearKey();
-            Assert.Single(provision(mApi.Url, false));
+            Assert.Single(provision(VENUE_ID, mApi.Url, false));
             Assert.Equal("", ServerKeyStore.Load(VENUE_ID));
             Assert.False(ServerKey.HasKey(VENUE_ID));
         }
@@ -56,7 +56,7 @@ namespace TimeAndAttendance.Tests
         [Fact]
         public void SigningInHoldsAndStoresTheKey()
         {
-            List<string> lShown = provision(mApi.Url, true, "manager:wrong", "manager:manager1");
+            List<string> lShown = provision(VENUE_ID, mApi.Url, true, "manager:wrong", "manager:manager1");
 
             Assert.Equal(2, lShown.Count);
             Assert.DoesNotContain("not accepted", lShown[0]);
@@ -68,10 +68,8 @@ namespace TimeAndAttendance.Tests
         [Fact]
         public void ASessionForAnotherVenueIsRefused()
         {
-            bool lResult = true;
-            List<string> lShown = StandInApi.answerPrompts(() => lResult = KeyProvisioner.TryProvision(VENUE_ID + 1, mApi.Url), "manager:manager1");
+            List<string> lShown = provision(VENUE_ID + 1, mApi.Url, false, "manager:manager1");
 
-            Assert.False(lResult);
             Assert.Equal(2, lShown.Count);
             Assert.Contains("not accepted", lShown[1]);
             Assert.False(ServerKey.HasKey(VENUE_ID + 1));
