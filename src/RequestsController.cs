@@ -10,8 +10,7 @@ namespace TimeAndAttendance.Classes
     {
         private static CommunicationWrapper GetCommunicationWrapper()
         {
-            CommunicationWrapper lCommWrapper = new CommunicationWrapper();
-            return lCommWrapper;
+            return new CommunicationWrapper();
         }
 
         /// <summary>
